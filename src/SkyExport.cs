@@ -846,7 +846,7 @@ internal static class SkyExport
         {
             // Each level's pitch comes from the DDS helpers; the size halves per level and never
             // drops below 1.
-            DDSIO.DXTex.ComputePitch(fmt, w, h, ref rowPitch, ref slicePitch, 0);
+            DDSIO.DXTex.ComputePitch(fmt, w, h, out rowPitch, out slicePitch, 0);
             need += slicePitch;
             w = Math.Max(1, w / 2); h = Math.Max(1, h / 2);
         }
