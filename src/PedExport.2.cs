@@ -653,7 +653,7 @@ internal static partial class PedExport
             Vector3 headWorld = place + Vector3.Transform(ctx.ComputeHeadCenter(poseWorld), rot);
             Log($"SHOOTER pose {aimName} frame 0 groundOffset={groundOffset:0.000} minY={poseMinY:0.0000} hand={handName}({handTag}) muzzleLocal=({muzzleLocal.X:0.000},{muzzleLocal.Y:0.000},{muzzleLocal.Z:0.000}) yaw={Deg(yaw):0.00} deg muzzleWorld=({muzzleWorld.X:0.000},{muzzleWorld.Y:0.000},{muzzleWorld.Z:0.000}) aimDir=({aimDir.X:0.0000},{aimDir.Y:0.0000},{aimDir.Z:0.0000}) aimErr={aimErr:0.00} pitchErr={pitchErr:0.00} yawErr={yawErr:0.000}");
 
-            var sg = new Glb();
+            var sg = new GlbBuilder();
             JsonArray SV3(Vector3 v) => sg.Arr(new[] { R4(v.X), R4(v.Y), R4(v.Z) });
 
             var pedMats = new List<int>();
@@ -998,7 +998,7 @@ internal static partial class PedExport
             Log("WARN " + clipError);
         }
 
-        ctx.Gltf = new Glb();
+        ctx.Gltf = new GlbBuilder();
         var matIdx = new List<int>();
         foreach (var mat in materials)
             matIdx.Add(ctx.Gltf.Material(mat.name, mat.png, mat.alpha));

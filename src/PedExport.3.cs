@@ -57,7 +57,7 @@ static partial class PedExport
         public float lift;
         public Gun gun;
         public int handIdx;
-        public Glb Gltf;
+        public GlbBuilder Gltf;
         public Func<AnimationBoneId, bool> TrackFilter;
 
 

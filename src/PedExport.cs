@@ -172,13 +172,13 @@ internal static partial class PedExport
             shooterStatus = PrevStatus(dir, "shooter") ?? Entry(true, null, "cached");
         }
         // Scan modes: read-only clip probe.
-        if (c == "scan-clips" || c == "scan-aim") { Keys(gta); ExportPed(new Index(gta), dir, cacheKey, c == "scan-clips" ? "scan" : "scan-aim"); return EXIT_OK; }
+        if (c == "scan-clips" || c == "scan-aim") { YptTool.Keys(gta, false); ExportPed(new Index(gta), dir, cacheKey, c == "scan-clips" ? "scan" : "scan-aim"); return EXIT_OK; }
 
         // The archive index is built only when at least one requested asset has to be exported.
         if ((wantPed && !cachedPed) || (wantPistol && !cachedPistol) || (wantShooter && !cachedShooter))
         {
             Index ix = null;
-            try { var sw = Stopwatch.StartNew(); Keys(gta); ix = new Index(gta); Log($"SCAN {ix.Rpfs} archives, {sw.ElapsedMilliseconds} ms"); }
+            try { var sw = Stopwatch.StartNew(); YptTool.Keys(gta, false); ix = new Index(gta); Log($"SCAN {ix.Rpfs} archives, {sw.ElapsedMilliseconds} ms"); }
             catch (Exception e)
             {
                 var m = "could not read the GTA V archives: " + One(e.Message);

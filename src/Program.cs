@@ -18,7 +18,7 @@ internal static class YptTool
         return $"{G("Width")}x{G("Height")} {G("Format")} mips={G("Levels")}";
     }
 
-    static void Keys(string root, bool gen9)
+    internal static void Keys(string root, bool gen9)
     {
         // The three-argument overload takes a gen9 flag. When it exists it is preferred, so this
         // tool can run against CodeWalker builds with either signature.
@@ -34,7 +34,7 @@ internal static class YptTool
         m2.Invoke(null, new object?[] { root, null });
     }
 
-    static (RpfFile top, RpfFile inner, RpfResourceFileEntry ent) Open(string path)
+    internal static (RpfFile top, RpfFile inner, RpfResourceFileEntry ent) Open(string path)
     {
         var top = new RpfFile(System.IO.Path.GetFullPath(path), System.IO.Path.GetFileName(path));
         top.ScanStructure(s => { }, s => Console.WriteLine("ERR " + s));
@@ -81,7 +81,7 @@ internal static class YptTool
 
     // Candidate RPF archives: update/*.rpf first, then the root *.rpf,
     // then the dlcpacks folders. Gen8 or Gen9.
-    static List<(string Path, string RelPath)> Rpfs(string root)
+    internal static List<(string Path, string RelPath)> Rpfs(string root)
     {
         // The order here is scan order. Later "first match" picks in import rely on update
         // archives coming before root archives, and root archives before DLC packs.
@@ -94,7 +94,7 @@ internal static class YptTool
         foreach (var dp in new[] { System.IO.Path.Combine(root, "update", "x64", "dlcpacks"), System.IO.Path.Combine(root, "x64", "dlcpacks") })
             if (Directory.Exists(dp))
                 foreach (var f in Directory.GetFiles(dp, "*.rpf", SearchOption.AllDirectories).OrderBy(x => x))
-                    res.Add((f, "dlcpacks\\" + System.IO.Path.GetRelativePath(dp, f)));
+                    res.Add((f, "dlcpacks\\" + System.IO.Path.GetRelativePath(dp, f).Replace('/', '\\')));
         return res;
     }
 
@@ -172,19 +172,19 @@ internal static class YptTool
             Directory.CreateDirectory(tmp);
             // Deletes any leftover archive so CreateNew starts from an empty file instead of one
             // left by an earlier run.
-            string Mk(string name) { var p = tmp + "\\" + name; if (File.Exists(p)) File.Delete(p); return p; }
+            string Mk(string name) { var p = System.IO.Path.Combine(tmp, name); if (File.Exists(p)) File.Delete(p); return p; }
             // Archives are built innermost first. The bytes of each finished archive become a file
             // entry in the next one out, so l3 must be complete before l2 reads it, and l2 before
             // l1.
             Mk("l3.rpf"); RpfFile.CreateFile(RpfFile.CreateNew(tmp, "l3.rpf").Root, "core.ypt", ypt);
-            var l3 = File.ReadAllBytes(tmp + "\\l3.rpf");
+            var l3 = File.ReadAllBytes(System.IO.Path.Combine(tmp, "l3.rpf"));
             Mk("l2.rpf"); var l2f = RpfFile.CreateNew(tmp, "l2.rpf");
             RpfFile.CreateFile(l2f.Root, "content.xml", content);
             RpfFile.CreateFile(l2f.Root, "setup2.xml", setup2);
             // The innermost archive sits at x64/<Boot.X64Rpf> inside l2, and l2 at
             // content/<Boot.ContentRpf> inside l1. This gives three levels of nesting.
             RpfFile.CreateFile(RpfFile.CreateDirectory(l2f.Root, "x64"), Boot.X64Rpf, l3);
-            var l2 = File.ReadAllBytes(tmp + "\\l2.rpf");
+            var l2 = File.ReadAllBytes(System.IO.Path.Combine(tmp, "l2.rpf"));
             Mk("l1.rpf"); var l1f = RpfFile.CreateNew(tmp, "l1.rpf");
             RpfFile.CreateFile(l1f.Root, "assembly.xml", assembly);
             var c1 = RpfFile.CreateDirectory(l1f.Root, "content");
@@ -192,8 +192,8 @@ internal static class YptTool
             // bloodfx.dat is added only when a sixth argument is given. It goes next to the nested
             // archive, under content.
             if (a.Length > 5) RpfFile.CreateFile(c1, "bloodfx.dat", File.ReadAllBytes(a[5]));
-            File.Copy(tmp + "\\l1.rpf", a[3], true);
-            foreach (var f in new[] { "l1.rpf", "l2.rpf", "l3.rpf" }) File.Delete(tmp + "\\" + f);
+            File.Copy(System.IO.Path.Combine(tmp, "l1.rpf"), a[3], true);
+            foreach (var f in new[] { "l1.rpf", "l2.rpf", "l3.rpf" }) File.Delete(System.IO.Path.Combine(tmp, f));
             Directory.Delete(tmp, true);
             Console.WriteLine("wrote " + a[3] + " " + new FileInfo(a[3]).Length);
         }

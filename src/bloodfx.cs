@@ -147,7 +147,7 @@ internal static class BloodFx {
           return o?["table"]?.DeepClone() as JsonObject;}}}catch{}
     var j=new JsonObject(); var seen=new HashSet<string>();
     foreach(var gpath in parts){
-      var f=new RpfFile(gpath,Path.GetRelativePath(gta,gpath));
+      var f=new RpfFile(gpath,Path.GetRelativePath(gta,gpath).Replace('/','\\'));
       // An archive that cannot be scanned is skipped, and the next archive is still searched.
       try{f.ScanStructure(_=>{},_=>{});}catch{continue;}
       var hits=new List<RpfFileEntry>();
