@@ -58,7 +58,7 @@ namespace CodeWalker.GameFiles
 
     public class ResourceBuilder
     {
-        public const uint RSC7 = 0x37435352;
+        internal const uint RSC7 = 0x37435352;
 
         public static byte[] Compress(byte[] data)
         {
@@ -174,7 +174,7 @@ namespace CodeWalker.GameFiles
             if (id == -1) return null;
             if (id >= 0) return refs[id];
             int ti = r.ReadInt32();
-            if (ti == types.Count) types.Add(Type.GetType(r.ReadString(), true));
+            if (ti == types.Count) types.Add(Type.GetType(r.ReadString(), an => Assembly.Load(an.Name), null, true));   // any version of the named assemblies
             int slot = refs.Count; refs.Add(null);
             return Inline(r, types[ti], refs, types, slot);
         }
