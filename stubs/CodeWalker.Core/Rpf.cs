@@ -48,7 +48,6 @@ namespace CodeWalker.GameFiles
     {
         const uint MAGIC = 0x46505253; // "SRPF"
         internal string Name, FilePath;
-        internal long FileSize;
         public string Path { get; set; }
         public long StartPos { get; set; }
         public RpfEncryption Encryption { get; set; } = RpfEncryption.OPEN;
@@ -63,9 +62,8 @@ namespace CodeWalker.GameFiles
         public RpfFile(string fpath, string relpath)
         {
             FilePath = fpath; Name = System.IO.Path.GetFileName(relpath); Path = relpath.ToLowerInvariant();
-            FileSize = System.IO.File.Exists(fpath) ? new FileInfo(fpath).Length : 0;
         }
-        public RpfFile(string name, string path, long filesize) { Name = name; Path = path.ToLowerInvariant(); FileSize = filesize; }
+        public RpfFile(string name, string path, long filesize) { Name = name; Path = path.ToLowerInvariant(); }
 
         public string GetPhysicalFilePath() => Parent?.GetPhysicalFilePath() ?? FilePath;
 
@@ -242,7 +240,7 @@ namespace CodeWalker.GameFiles
             var bytes = o.ToArray();
             foreach (var e in files) e.Stored = data[e];
             for (int i = 0; i < Children.Count; i++) Children[i].StartPos = StartPos + Children[i].ParentEntry.FileOffset * 512L;
-            if (Parent == null) { System.IO.File.WriteAllBytes(FilePath, bytes); FileSize = bytes.Length; }
+            if (Parent == null) System.IO.File.WriteAllBytes(FilePath, bytes);
             else
             {
                 ParentEntry.Stored = bytes; ParentEntry.FileUncompressedSize = (uint)bytes.Length;
