@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
 using Xunit;
 
 public class SkyTests
@@ -7,6 +9,19 @@ public class SkyTests
         string d = Yp.Temp();
         Assert.Equal(0, Yp.Run("export-sky", "--gta-dir", Yp.Gta, "--out", d).rc);
         return Path.Combine(d, "skydome.ytd");
+    }
+
+    /// <summary>The install's BC1 noise16_p as a PNG: 8x8, red, and above each block's diagonal green (left block) or blue (right).</summary>
+    static void AssertNoise16Png(string png)
+    {
+        var b = File.ReadAllBytes(png);
+        Assert.Equal((8, 8), (BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(20))));
+        var raw = new MemoryStream();
+        using (var z = new ZLibStream(new MemoryStream(b, 41, BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(33))), CompressionMode.Decompress)) z.CopyTo(raw);
+        var px = raw.ToArray();
+        for (int y = 0; y < 8; y++)
+            for (int x = 0; x < 8; x++)
+                Assert.Equal(x % 4 > y % 4 ? (x < 4 ? "0,255,0,255" : "0,0,255,255") : "255,0,0,255", string.Join(",", px.AsSpan(y * 33 + 1 + x * 4, 4).ToArray()));
     }
 
     [Fact]
@@ -21,7 +36,7 @@ public class SkyTests
         Assert.Equal(@"common.rpf\data\timecycle\w_clear.xml", files.GetProperty("w_clear.xml").GetProperty("alsoIn")[0].GetString());
         Assert.True(File.Exists(Path.Combine(d, "skydome", "moon.png")));
         Assert.True(File.Exists(Path.Combine(d, "skydome", "noise16_p.dds")));
-        Assert.False(File.Exists(Path.Combine(d, "skydome", "noise16_p.png")));
+        AssertNoise16Png(Path.Combine(d, "skydome", "noise16_p.png"));
         Assert.Equal(3, Yp.Result(o, "sky").GetProperty("weathers").GetInt32());
 
         (rc, o, _) = Yp.Run("export-sky", "--gta-dir", Yp.Gta, "--out", d, "--scan-all");
@@ -65,8 +80,11 @@ public class SkyTests
         Assert.Contains("noise16_p 8x8 BC1 1", o);
         Assert.Equal(0, Yp.Run("sky-ytd", "--compare", ytd, ytd).rc);
 
-        (rc, _, _) = Yp.Run("sky-ytd", "--in", ytd, "--extract", "moon=" + Path.Combine(d, "m.dds"), "--extract", "moon=" + Path.Combine(d, "m.png"), "--extract", "dither=" + Path.Combine(d, "all"));
+        (rc, o, _) = Yp.Run("sky-ytd", "--in", ytd, "--extract", "moon=" + Path.Combine(d, "m.dds"), "--extract", "moon=" + Path.Combine(d, "m.png"), "--extract", "dither=" + Path.Combine(d, "all"),
+            "--extract", "noise16_p=" + Path.Combine(d, "n.png"));
         Assert.Equal(0, rc);
+        Assert.Contains("EXTRACT noise16_p 8x8 BC1 1 -> " + Path.Combine(d, "n.png"), o);
+        AssertNoise16Png(Path.Combine(d, "n.png"));
         Assert.Equal(137, File.ReadAllBytes(Path.Combine(d, "m.png"))[0]);
         Assert.Equal("DDS ", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(d, "m.dds")), 0, 4));
         Assert.True(File.Exists(Path.Combine(d, "all", "dither.png")) && File.Exists(Path.Combine(d, "all", "dither.dds")));

@@ -1,9 +1,12 @@
 // Stand-in for CodeWalker.Core's textures and its DDS reader/writer (CodeWalker.Utils.DDSIO): real DDS headers
-// (the legacy header, and the DX10 one for BC7), real pitches; GetPixels decodes the uncompressed formats only.
+// (the legacy header, and the DX10 one for BC7), real pitches; GetPixels decodes the uncompressed formats, and the
+// block-compressed ones through the BCnEncoder.Net package.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BCnEncoder.Decoder;
+using BCnEncoder.Shared;
 using CodeWalker.GameFiles;
 
 namespace CodeWalker.GameFiles
@@ -198,17 +201,29 @@ namespace CodeWalker.Utils
             return ms.ToArray();
         }
 
-        // One mip as BGRA bytes; null for the block-compressed formats (the stand-in does not decode those).
+        // One mip as BGRA bytes; null when the data is short or missing.
         public static byte[] GetPixels(Texture texture, int mip)
         {
             var fmt = GetDXGIFormat(texture.Format);
-            if (DXTex.IsCompressed(fmt) || texture.Data?.FullData == null) return null;
+            if (texture.Data?.FullData == null) return null;
             int w = texture.Width, h = texture.Height, off = 0;
             for (int i = 0; i < mip; i++) { DXTex.ComputePitch(fmt, w, h, out _, out int s, 0); off += s; w = Math.Max(1, w / 2); h = Math.Max(1, h / 2); }
             DXTex.ComputePitch(fmt, w, h, out _, out int size, 0);
             var src = texture.Data.FullData;
             if (off + size > src.Length) return null;
             var px = new byte[w * h * 4];
+            if (DXTex.IsCompressed(fmt))
+            {
+                var bc = texture.Format switch
+                {
+                    TextureFormat.D3DFMT_DXT1 => CompressionFormat.Bc1WithAlpha, TextureFormat.D3DFMT_DXT3 => CompressionFormat.Bc2,
+                    TextureFormat.D3DFMT_DXT5 => CompressionFormat.Bc3, TextureFormat.D3DFMT_ATI1 => CompressionFormat.Bc4,
+                    TextureFormat.D3DFMT_ATI2 => CompressionFormat.Bc5, _ => CompressionFormat.Bc7,
+                };
+                var rgba = new BcDecoder().DecodeRaw(src.AsSpan(off, size).ToArray(), w, h, bc);
+                for (int i = 0; i < w * h; i++) { px[i * 4] = rgba[i].b; px[i * 4 + 1] = rgba[i].g; px[i * 4 + 2] = rgba[i].r; px[i * 4 + 3] = rgba[i].a; }
+                return px;
+            }
             for (int i = 0; i < w * h; i++)
             {
                 int o = i * 4;

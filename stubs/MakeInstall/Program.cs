@@ -105,10 +105,18 @@ static class MakeInstall
         return new Texture { Name = name, Width = (ushort)size, Height = (ushort)size, Depth = 1, Levels = 1, Stride = (ushort)(size * 4), Format = TextureFormat.D3DFMT_A8R8G8B8, Data = new TextureData { FullData = px } };
     }
 
+    // BC1 blocks of two colours each: red, and above each block's diagonal green (even block columns) or blue (odd ones).
     static Texture Dxt1(string name, int size)
     {
         var data = new byte[size / 4 * (size / 4) * 8];
-        new Random(size).NextBytes(data);
+        uint indices = 0;
+        for (int p = 0; p < 16; p++) if (p % 4 > p / 4) indices |= 1u << (p * 2);
+        for (int b = 0; b < data.Length / 8; b++)
+        {
+            BitConverter.TryWriteBytes(data.AsSpan(b * 8), (ushort)0xF800);
+            BitConverter.TryWriteBytes(data.AsSpan(b * 8 + 2), (ushort)(b % (size / 4) % 2 == 0 ? 0x07E0 : 0x001F));
+            BitConverter.TryWriteBytes(data.AsSpan(b * 8 + 4), indices);
+        }
         return new Texture { Name = name, Width = (ushort)size, Height = (ushort)size, Depth = 1, Levels = 1, Stride = (ushort)(size / 4 * 8), Format = TextureFormat.D3DFMT_DXT1, Data = new TextureData { FullData = data } };
     }
 
