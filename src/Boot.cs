@@ -316,6 +316,7 @@ static class Boot
             return Fail(EXIT_CW_MISSING, "CodeWalker dependency missing: " + fnf.FileName);
         }
         catch (MissingMethodException me) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me)); }
+        catch (MissingFieldException me2) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me2)); }
         catch (TypeLoadException tle) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(tle)); }
         catch (Exception ex)
         {
@@ -336,6 +337,7 @@ static class Boot
             return Fail(EXIT_CW_MISSING, "CodeWalker dependency missing: " + fnf.FileName);
         }
         catch (MissingMethodException me) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me)); }
+        catch (MissingFieldException me2) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me2)); }
         catch (TypeLoadException tle) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(tle)); }
         catch (Exception ex)
         {

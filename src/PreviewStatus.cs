@@ -42,7 +42,7 @@ internal static class PreviewStatus {
             o["shooter"] = shooter ?? prev?["shooter"]?.DeepClone() ?? Entry(false, "shooter_export_failed", "not run yet");
             o["effects"] = prev?["effects"]?.DeepClone();
             // Local time with its UTC offset.
-            o["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            o["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
             o["engine"] = EngineVersion();
             AtomicWrite(path, System.Text.Encoding.UTF8.GetBytes(o.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping })));
         } catch (Exception e) { Console.Error.WriteLine("yptool: warning: could not write export-status.json: " + One(e.Message)); }
@@ -106,7 +106,7 @@ internal static class PreviewStatus {
             if (prev == null) prev = new JsonObject { ["version"] = 1 };
             // eff is changed in place, so the caller's object, and any RESULT line printed from
             // it, gets these fields too.
-            eff["cacheKey"] = key; eff["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            eff["cacheKey"] = key; eff["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
             eff["engine"] = "effects-1.1+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
             // A node can have only one parent; an eff already attached elsewhere throws here and
             // ends up as the warning below.

@@ -144,7 +144,7 @@ internal static class BloodFx {
           Console.WriteLine("DECALS cached");
           // A cache file that is unreadable or not valid JSON falls through to a full rescan
           // instead of failing the run.
-          return o?["table"]?.DeepClone() as JsonObject;}}}catch{}
+          warn=(string?)o?["warn"]; return o?["table"]?.DeepClone() as JsonObject;}}}catch{}
     var j=new JsonObject(); var seen=new HashSet<string>();
     foreach(var gpath in parts){
       var f=new RpfFile(gpath,Path.GetRelativePath(gta,gpath).Replace('/','\\'));
@@ -183,7 +183,7 @@ internal static class BloodFx {
     // Writing to a file named per process and then moving it over the cache keeps a reader from
     // seeing a half-written file. Failures are ignored because the cache is optional.
     try{var tmp=cache+".tmp-"+Environment.ProcessId;
-      File.WriteAllText(tmp,new JsonObject{["sig"]=key,["table"]=j.DeepClone()}.ToJsonString());
+      File.WriteAllText(tmp,new JsonObject{["sig"]=key,["table"]=j.DeepClone(),["warn"]=warn}.ToJsonString());
       File.Move(tmp,cache,true);}catch{}
     return j;}
 
