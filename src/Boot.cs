@@ -322,8 +322,8 @@ static class Boot
         {
             var detail = ex.GetType().Name + ": " + Describe(ex);
             Console.Error.WriteLine("yptool: error: effects_export_failed: " + detail);
-            PreviewStatus.EffectsFail(a, 34, "effects_export_failed", detail);
-            return 34;
+            PreviewStatus.EffectsFail(a, EffectsExport.EXIT_FAILED, "effects_export_failed", detail);
+            return EffectsExport.EXIT_FAILED;
         }
     }
 

@@ -45,7 +45,7 @@ internal static partial class PedExport
             ctx.tagToIdx[ctx.bones[i].Tag] = i;
         // The head is matched by tag first and by name only as a fallback, because bone names can
         // be missing.
-        ctx.headIdx = Array.FindIndex(ctx.bones, b => b.Tag == 31086);
+        ctx.headIdx = Array.FindIndex(ctx.bones, b => b.Tag == HEAD_TAG);
         if (ctx.headIdx < 0)
             ctx.headIdx = Array.FindIndex(ctx.bones, b => string.Equals(b.Name, HEAD_BONE, StringComparison.OrdinalIgnoreCase));
         if (ctx.headIdx < 0)
@@ -78,7 +78,7 @@ internal static partial class PedExport
 
         // Variation 000 of every component: from the ymt, or by name when there is none.
         var components = new List<(int Comp, string Name, string Tex, Drawable Drawable)>();
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < CompNames.Length; i++)
         {
             string drawableName = null;
             string textureName = null;
@@ -383,19 +383,19 @@ internal static partial class PedExport
             return (true, true, "scan done");
         }
 
-        ctx.handIdx = Array.FindIndex(ctx.bones, b => b.Tag == 28422);
+        ctx.handIdx = Array.FindIndex(ctx.bones, b => b.Tag == PH_R_HAND_TAG);
         string handName = "PH_R_Hand";
-        ushort handTag = 28422;
+        ushort handTag = PH_R_HAND_TAG;
         if (ctx.handIdx < 0)
         {
-            ctx.handIdx = Array.FindIndex(ctx.bones, b => b.Tag == 57005);
+            ctx.handIdx = Array.FindIndex(ctx.bones, b => b.Tag == SKEL_R_HAND_TAG);
             handName = "SKEL_R_Hand";
-            handTag = 57005;
+            handTag = SKEL_R_HAND_TAG;
         }
         int leftHand = Array.FindIndex(ctx.bones, b => b.Name == "SKEL_L_Hand");
         int leftThigh = Array.FindIndex(ctx.bones, b => b.Name == "SKEL_L_Thigh");
 
-        static float Deg(float rad) => rad * 180f / 3.1415927f;
+        static float Deg(float rad) => rad * 180f / MathF.PI;
 
         if (mode == "scan-aim" || mode == "shooter")
         {
@@ -574,7 +574,7 @@ internal static partial class PedExport
                         throw new Exception("clip dictionary " + dictName + ".ycd not found");
                     if (!Load<YcdFile>(ycdEntry).ClipMap.TryGetValue((MetaHash)JenkHash.GenHash(clipName), out ClipMapEntry entry) || entry?.Clip == null)
                         throw new Exception("clip " + label + " not found");
-                    ClipData clip = ctx.BuildClipData(entry, 30, true);
+                    ClipData clip = ctx.BuildClipData(entry, FPS, true);
                     if (clip == null || clip.Used == 0)
                         throw new Exception("clip has no usable tracks");
                     Matrix4x4[] world = ctx.ComputeFrameMatrices(clip, 0, 0f);
@@ -623,7 +623,7 @@ internal static partial class PedExport
             var place = new Vector3(0f, 0f, SHOOTER_DIST_M);
             // The starting yaw is pi, so the shooter, standing on +Z, starts out facing -Z toward
             // the victim.
-            float yaw = 3.1415927f;
+            float yaw = MathF.PI;
             Quaternion rot = Quaternion.Identity;
             Vector3 muzzleWorld = default;
             Vector3 aimDir = default;
@@ -641,7 +641,7 @@ internal static partial class PedExport
             }
             // This brings the yaw back to about [-pi, pi] so the logged and exported yawDeg stays
             // small. The quaternion is the same either way.
-            yaw = MathF.IEEERemainder(yaw, 6.2831855f);
+            yaw = MathF.IEEERemainder(yaw, MathF.Tau);
             rot = Quaternion.CreateFromAxisAngle(Vector3.UnitY, yaw);
             muzzleWorld = place + Vector3.Transform(muzzleLocal, rot);
             aimDir = Vector3.Normalize(Vector3.Transform(dirLocal, rot));
@@ -810,7 +810,7 @@ internal static partial class PedExport
             {
                 ["kind"] = "static",
                 ["frame"] = 0,
-                ["fps"] = 30,
+                ["fps"] = FPS,
                 ["animation"] = null,
                 ["grounded"] = true,
                 ["groundOffsetM"] = R4(groundOffset),
@@ -886,7 +886,7 @@ internal static partial class PedExport
                     throw new Exception("clip dictionary " + dictName + ".ycd not found");
                 if (!Load<YcdFile>(ycdEntry).ClipMap.TryGetValue((MetaHash)JenkHash.GenHash(clipName), out ClipMapEntry entry) || entry?.Clip == null)
                     throw new Exception("clip " + label + " not found");
-                ClipData clip = ctx.BuildClipData(entry, 30, true);
+                ClipData clip = ctx.BuildClipData(entry, FPS, true);
                 if (clip == null)
                     throw new Exception("clip has no animation data");
                 if (clip.Used == 0)
@@ -956,11 +956,11 @@ internal static partial class PedExport
                         trans[f] = Vector3.Transform(trans[f], turn);
                     }
                 }
-                facingFix = -heading * 180f / 3.1415927f;
+                facingFix = -heading * 180f / MathF.PI;
                 // The heading is measured again after the turn and only logged, as a check that
                 // frame 0 now faces +Z.
                 Vector3 fwdAfter = Vector3.TransformNormal(Vector3.UnitZ, ctx.invBind[pelvis] * ctx.ComputeFrameMatrices(fallClip, 0, 0f)[pelvis]);
-                Log($"CLIP facing fix: frame-0 pelvis heading {heading * 180f / 3.1415927f:0.0} deg -> rotated {facingFix:0.0} deg about +Y, now fwd=({fwdAfter.X:0.00},{fwdAfter.Y:0.00},{fwdAfter.Z:0.00})");
+                Log($"CLIP facing fix: frame-0 pelvis heading {heading * 180f / MathF.PI:0.0} deg -> rotated {facingFix:0.0} deg about +Y, now fwd=({fwdAfter.X:0.00},{fwdAfter.Y:0.00},{fwdAfter.Z:0.00})");
             }
         }
 
@@ -973,9 +973,9 @@ internal static partial class PedExport
             frameCount = fallClip.Frames;
             fallDuration = fallClip.DurS;
             keyTimes = new float[frameCount];
-            // Keys are fixed at 30 fps, which matches the 30 passed to BuildClipData.
+            // Keys are fixed at FPS, the rate passed to BuildClipData.
             for (int i = 0; i < frameCount; i++)
-                keyTimes[i] = i / 30f;
+                keyTimes[i] = i / (float)FPS;
             groundOffsets = new float[frameCount];
             for (int i = 0; i < frameCount; i++)
             {
@@ -1081,7 +1081,7 @@ internal static partial class PedExport
             // 44/30 = 1.467 s, which gives 46 keys ending at 2.0.
             animState.hold = keyTimes[frameCount - 1] < 1.9999f;
             animState.keys = animState.hold ? frameCount + 1 : frameCount;
-            float[] times = animState.hold ? keyTimes.Append(2f).ToArray() : keyTimes;
+            float[] times = animState.hold ? keyTimes.Append(LOOP_PERIOD_S).ToArray() : keyTimes;
             animEnd = times[animState.keys - 1];
             animState.TimeAccessor = ctx.Gltf.AccFloat(times, "SCALAR", animState.keys, true, null);
             animState.samplers = new JsonArray();
@@ -1105,7 +1105,7 @@ internal static partial class PedExport
         manifest["headBone"] = new JsonObject
         {
             ["name"] = HEAD_BONE,
-            ["boneTag"] = 31086,
+            ["boneTag"] = HEAD_TAG,
             ["node"] = pedBoneBase + ctx.headIdx,
             ["bindPosM"] = ctx.ToJsonVector(headBindPos),
             ["headCenterM"] = ctx.ToJsonVector(ctx.headCenterBind),
@@ -1119,7 +1119,7 @@ internal static partial class PedExport
         var clipJson = new JsonObject
         {
             ["name"] = fallName,
-            ["fps"] = 30,
+            ["fps"] = FPS,
             ["durationS"] = R4(fallDuration),
             ["frames"] = frameCount,
             ["hitFrame"] = 0,
@@ -1130,9 +1130,9 @@ internal static partial class PedExport
             ? new JsonObject
             {
                 ["mode"] = "reset",
-                ["periodS"] = R4(Math.Max(2f, animEnd)),
+                ["periodS"] = R4(Math.Max(LOOP_PERIOD_S, animEnd)),
                 ["fallEndS"] = R4(fallDuration),
-                ["holdUntilS"] = R4(Math.Max(2f, animEnd)),
+                ["holdUntilS"] = R4(Math.Max(LOOP_PERIOD_S, animEnd)),
             }
             : null;
         clipJson["decoded"] = decoded;

@@ -71,7 +71,7 @@ internal static class PreviewStatus {
     /// <summary>
     /// Two or more failures give 32; a single failure gives 30 (ped), 31 (pistol) or 33 (shooter).
     /// </summary>
-    public static int FailRc(bool ped, bool pistol, bool shooter) { int n = (ped ? 1 : 0) + (pistol ? 1 : 0) + (shooter ? 1 : 0); return n >= 2 ? 32 : (ped ? 30 : (pistol ? 31 : 33)); }
+    public static int FailRc(bool ped, bool pistol, bool shooter) { int n = (ped ? 1 : 0) + (pistol ? 1 : 0) + (shooter ? 1 : 0); return n >= 2 ? PedExport.EXIT_BOTH_FAILED : (ped ? PedExport.EXIT_PED_FAILED : (pistol ? PedExport.EXIT_PISTOL_FAILED : PedExport.EXIT_SHOOTER_FAILED)); }
     /// <summary>
     /// The first export command found anywhere in the arguments.
     /// </summary>
@@ -107,7 +107,7 @@ internal static class PreviewStatus {
             // eff is changed in place, so the caller's object, and any RESULT line printed from
             // it, gets these fields too.
             eff["cacheKey"] = key; eff["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
-            eff["engine"] = "effects-1.1+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
+            eff["engine"] = EFFECTS_VERSION + "+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
             // A node can have only one parent; an eff already attached elsewhere throws here and
             // ends up as the warning below.
             prev["effects"] = eff;
@@ -120,6 +120,6 @@ internal static class PreviewStatus {
         // Status is written before the RESULT line is printed.
         var e = Entry(false, code, msg); WriteEffectsStatus(EffectsOut(a), null, e); EffectsResult(rc, e);
     }
-    public static string EngineVersion() => "pedpreview-1.5+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
+    public static string EngineVersion() => EXPORTER_VERSION + "+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
     static readonly JsonSerializerOptions J1 = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 }

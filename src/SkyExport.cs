@@ -366,7 +366,7 @@ internal static class SkyExport
         var manifest = new JsonObject
         {
             ["version"] = 1, ["kind"] = "modmaker-sky-export",
-            ["exporter"] = "sky-1.0+yptool-" + typeof(SkyExport).Assembly.GetName().Version,
+            ["exporter"] = VERSION + "+yptool-" + typeof(SkyExport).Assembly.GetName().Version,
             ["source"] = fromPack != null ? "pack" : "install", ["gtaDir"] = gtaDir, ["pack"] = fromPack,
             ["codewalker"] = typeof(YptFile).Assembly.GetName().Version?.ToString(),
             ["archives"] = archives,
