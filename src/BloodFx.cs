@@ -25,7 +25,7 @@ internal static class BloodFx {
       // Lines with fewer than two fields are skipped, so every stored row has at least one value
       // after its key.
       if(cur==null)continue; var p=t.Split(new[]{' ','\t'},StringSplitOptions.RemoveEmptyEntries); if(p.Length<2)continue;
-      var dget=cur.StartsWith("TABLE_")?d.Tables:d.Info; var tk=cur.StartsWith("TABLE_")?cur[6..]:cur; if(!dget.TryGetValue(tk,out var tab))dget[tk]=tab=new();
+      var section=cur.StartsWith("TABLE_")?d.Tables:d.Info; var key=cur.StartsWith("TABLE_")?cur[6..]:cur; if(!section.TryGetValue(key,out var tab))section[key]=tab=new();
       // When a key repeats within a section, the first row wins and later rows are ignored.
       if(!tab.ContainsKey(p[0]))tab[p[0]]=p[1..];
     }
@@ -245,9 +245,9 @@ internal static class BloodFx {
     // Once a key matches CalRx, its whole subtree is copied and not searched further. Arrays are
     // never entered, so keys inside arrays are not picked.
     JsonObject Pick(JsonObject root){var o=new JsonObject();void Scan(JsonNode? node,string path){
-      switch(node){case JsonObject ja:
-        foreach(var (k,v2) in ja){var np=path.Length==0?k:path+"."+k;
-          if(CalRx.IsMatch(k))o[np]=v2?.DeepClone();else Scan(v2,np);}
+      switch(node){case JsonObject jo:
+        foreach(var (k,v) in jo){var np=path.Length==0?k:path+"."+k;
+          if(CalRx.IsMatch(k))o[np]=v?.DeepClone();else Scan(v,np);}
         break;}}
       Scan(root,"");return o;}
     var o=new JsonObject{["note"]="verbatim pack values matching the calibration list (emissive, lit/soft/superalpha, dampening, streaks, spawn, LOD, sort, speed, playbackRate y = keys[i][2] of m_playbackRateScalarKFP); paths are into effects/emitters/particles"};

@@ -42,26 +42,26 @@ static class Boot
     static int Fail(int code, string msg)
     {
         string plain = msg;
-        if (Args0.Any(SkyExport.IsSkyCmd))
+        if (RawArgs.Any(SkyExport.IsSkyCmd))
             return SkyExport.Fail(code, code == EXIT_CW_MISSING || code == EXIT_CW_VERSION ? "sky_codewalker_needed" : "sky_import_failed", msg);
-        if (Args0.Length > 0 && Args0.Any(PreviewStatus.IsEffectsCmd) && !Args0.Any(PreviewStatus.IsExportCmd))
+        if (RawArgs.Length > 0 && RawArgs.Any(PreviewStatus.IsEffectsCmd) && !RawArgs.Any(PreviewStatus.IsExportCmd))
         {
             string kind = code == EXIT_CW_MISSING || code == EXIT_CW_VERSION ? "effects_codewalker_needed" : "effects_export_failed";
             Console.Error.WriteLine("yptool: error: " + kind + ": " + msg);
             Console.Out.Flush();
-            PreviewStatus.EffectsFail(Args0, code, kind, plain);
+            PreviewStatus.EffectsFail(RawArgs, code, kind, plain);
             return code;
         }
-        if (Args0.Any(PreviewStatus.IsExportCmd) && (code == EXIT_CW_MISSING || code == EXIT_CW_VERSION))
+        if (RawArgs.Any(PreviewStatus.IsExportCmd) && (code == EXIT_CW_MISSING || code == EXIT_CW_VERSION))
         {
-            PreviewStatus.WriteCwFail(Args0, msg);
+            PreviewStatus.WriteCwFail(RawArgs, msg);
             // Export failures caused by CodeWalker get the first asset's name as prefix, e.g.
             // "ped_codewalker_needed: ...".
-            msg = PreviewStatus.FirstAsset(Args0) + "_codewalker_needed: " + msg;
+            msg = PreviewStatus.FirstAsset(RawArgs) + "_codewalker_needed: " + msg;
         }
         Console.Error.WriteLine("yptool: error: " + msg);
         Console.Out.Flush();
-        PreviewStatus.FailResult(Args0, code, code == EXIT_CW_MISSING || code == EXIT_CW_VERSION ? "_codewalker_needed" : "_export_failed", plain);
+        PreviewStatus.FailResult(RawArgs, code, code == EXIT_CW_MISSING || code == EXIT_CW_VERSION ? "_codewalker_needed" : "_export_failed", plain);
         return code;
     }
 
@@ -87,7 +87,7 @@ static class Boot
 
     static int Main(string[] args)
     {
-        Args0 = args;
+        RawArgs = args;
         var rest = new List<string>(args);
         string dir = null;
         bool fromArg = false;
@@ -171,12 +171,12 @@ static class Boot
         if (schema?.GetProperty(SchemaProp) == null)
             return Fail(EXIT_CW_VERSION, "CodeWalker at " + dir + " is too old (before the July 2024 particle update); use " + NEED);
 
-        var missing2 = Probe();
+        var missingApis = Probe();
         // A build not in Verified still passes if every probe resolves; verified stays null and
         // cw-check reports it as untested.
         Verified.TryGetValue(hash, out var verified);
-        if (missing2.Count > 0)
-            return Fail(EXIT_CW_VERSION, $"unsupported CodeWalker version at {dir} (sha256 {hash[..12]}, {missing2.Count} missing APIs: {string.Join(", ", missing2.Take(6))}); use {NEED}");
+        if (missingApis.Count > 0)
+            return Fail(EXIT_CW_VERSION, $"unsupported CodeWalker version at {dir} (sha256 {hash[..12]}, {missingApis.Count} missing APIs: {string.Join(", ", missingApis.Take(6))}); use {NEED}");
 
         if (rest.Count > 0 && rest[0] == "cw-check")
         {
@@ -289,7 +289,7 @@ static class Boot
             return Fail(EXIT_CW_MISSING, "CodeWalker dependency missing: " + fnf.FileName);
         }
         catch (MissingMethodException me) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me)); }
-        catch (MissingFieldException me2) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me2)); }
+        catch (MissingFieldException mfe) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(mfe)); }
         catch (TypeLoadException tle) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(tle)); }
     }
 
@@ -316,7 +316,7 @@ static class Boot
             return Fail(EXIT_CW_MISSING, "CodeWalker dependency missing: " + fnf.FileName);
         }
         catch (MissingMethodException me) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me)); }
-        catch (MissingFieldException me2) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me2)); }
+        catch (MissingFieldException mfe) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(mfe)); }
         catch (TypeLoadException tle) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(tle)); }
         catch (Exception ex)
         {
@@ -337,7 +337,7 @@ static class Boot
             return Fail(EXIT_CW_MISSING, "CodeWalker dependency missing: " + fnf.FileName);
         }
         catch (MissingMethodException me) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me)); }
-        catch (MissingFieldException me2) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(me2)); }
+        catch (MissingFieldException mfe) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(mfe)); }
         catch (TypeLoadException tle) { return Fail(EXIT_CW_VERSION, "unsupported CodeWalker version: " + Describe(tle)); }
         catch (Exception ex)
         {
@@ -363,5 +363,5 @@ static class Boot
     public static string ContentRpf = "shaders_cave_particles.rpf";
     public static string X64Rpf = "shaders_cave_particles.rpf";
     static readonly Dictionary<string, Assembly> Cache = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
-    static string[] Args0 = new string[0];
+    static string[] RawArgs = new string[0];
 }

@@ -88,28 +88,28 @@ static partial class PedExport
 
         public Matrix4x4[] ComputeWorldMatrices(Vector3[] t, Quaternion[] r, Vector3[] s, Matrix4x4? root = null)
         {
-            var a = default(PoseState);
-            a.Translations = t;
-            a.Rotations = r;
-            a.Scales = s;
-            a.WorldMatrices = new Matrix4x4[BoneCount];
-            a.done = new bool[BoneCount];
-            a.RootTransform = root ?? rootM;
-            for (int i = 0; i < BoneCount; i++) ComputeWorldMatrix(i, ref a);
-            return a.WorldMatrices;
+            var pose = default(PoseState);
+            pose.Translations = t;
+            pose.Rotations = r;
+            pose.Scales = s;
+            pose.WorldMatrices = new Matrix4x4[BoneCount];
+            pose.done = new bool[BoneCount];
+            pose.RootTransform = root ?? rootM;
+            for (int i = 0; i < BoneCount; i++) ComputeWorldMatrix(i, ref pose);
+            return pose.WorldMatrices;
         }
 
-        public Matrix4x4 ComputeWorldMatrix(int i, ref PoseState a)
+        public Matrix4x4 ComputeWorldMatrix(int i, ref PoseState pose)
         {
-            if (a.done[i]) return a.WorldMatrices[i];
-            var m = PedExport.ComposeTransform(a.Translations[i], a.Rotations[i], a.Scales[i]);
+            if (pose.done[i]) return pose.WorldMatrices[i];
+            var m = PedExport.ComposeTransform(pose.Translations[i], pose.Rotations[i], pose.Scales[i]);
             int p = bones[i].ParentIndex;
             // Bones resolve lazily through their parent, so a child can come before its parent in
             // the array; a parent index that is out of range or points at the bone itself falls
             // back to the root transform instead of recursing forever.
-            a.WorldMatrices[i] = m * ((p >= 0 && p < BoneCount && p != i) ? ComputeWorldMatrix(p, ref a) : a.RootTransform);
-            a.done[i] = true;
-            return a.WorldMatrices[i];
+            pose.WorldMatrices[i] = m * ((p >= 0 && p < BoneCount && p != i) ? ComputeWorldMatrix(p, ref pose) : pose.RootTransform);
+            pose.done[i] = true;
+            return pose.WorldMatrices[i];
         }
 
 
@@ -172,7 +172,7 @@ static partial class PedExport
             // Frame count includes both endpoints, e.g. 2s at 30 fps gives 61 frames, and never
             // drops below one.
             cd.Frames = Math.Max(1, (int)Math.Round(cd.DurS * fps) + 1);
-            int pi = 0;
+            int partIndex = 0;
             foreach (var (a, start, end0, rate0) in parts)
             {
                 // A non-positive rate is treated as normal speed, and an end not after the start
@@ -181,7 +181,7 @@ static partial class PedExport
                 float end = end0 > start ? end0 : start + a.Duration;
                 var ids = a.BoneIds.data_items;
                 // The track filter defaults to IsMatchedTrack the first time logging needs it.
-                if (log) PedExport.Log($"CLIP part {pi++}: anim frames={a.Frames} dur={a.Duration:0.###}s start={start:0.###} end={end:0.###} rate={rate} tracks={ids.Length} matchedTR={ids.Count(TrackFilter ??= IsMatchedTrack)}");
+                if (log) PedExport.Log($"CLIP part {partIndex++}: anim frames={a.Frames} dur={a.Duration:0.###}s start={start:0.###} end={end:0.###} rate={rate} tracks={ids.Length} matchedTR={ids.Count(TrackFilter ??= IsMatchedTrack)}");
                 for (int i = 0; i < ids.Length; i++)
                 {
                     var track = ids[i];
@@ -280,7 +280,7 @@ static partial class PedExport
             int s = ids == null || ids.Length == Skeleton.Bones.Length ? bi : bi >= ids.Length ? 0 : ids[bi];
             if (s >= Skeleton.Bones.Length) s = 0;
             // A tag with no bone in the export skeleton also maps to index 0.
-            return Skeleton.Owner.tagToIdx.TryGetValue(Skeleton.Bones[s].Tag, out int t2) ? t2 : 0;
+            return Skeleton.Owner.tagToIdx.TryGetValue(Skeleton.Bones[s].Tag, out int mapped) ? mapped : 0;
         }
     }
 }

@@ -61,7 +61,7 @@ internal static class PreviewStatus {
     }
     public static void Result(int rc, JsonObject ped, JsonObject pistol, JsonObject shooter) {
         // Compact options keep each entry on one line; "-" marks an asset with no entry.
-        string F(JsonObject e) => e?.ToJsonString(J1) ?? "-";
+        string F(JsonObject e) => e?.ToJsonString(Compact) ?? "-";
         try {
             Console.Out.WriteLine($"RESULT rc={rc} ped={F(ped)} pistol={F(pistol)} shooter={F(shooter)}");
             // Output errors are swallowed, e.g. when the calling script has closed the pipe.
@@ -115,11 +115,11 @@ internal static class PreviewStatus {
         } catch (Exception e) { Console.Error.WriteLine("yptool: warning: could not write export-status.json: " + One(e.Message)); }
     }
     public static void EffectsResult(int rc, JsonObject e) {
-        try { Console.Out.WriteLine("RESULT rc=" + rc + " effects=" + (e?.ToJsonString(J1) ?? "-")); Console.Out.Flush(); } catch { } }
+        try { Console.Out.WriteLine("RESULT rc=" + rc + " effects=" + (e?.ToJsonString(Compact) ?? "-")); Console.Out.Flush(); } catch { } }
     public static void EffectsFail(string[] a, int rc, string code, string msg) {
         // Status is written before the RESULT line is printed.
         var e = Entry(false, code, msg); WriteEffectsStatus(EffectsOut(a), null, e); EffectsResult(rc, e);
     }
     public static string EngineVersion() => EXPORTER_VERSION + "+yptool-" + typeof(PreviewStatus).Assembly.GetName().Version;
-    static readonly JsonSerializerOptions J1 = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly JsonSerializerOptions Compact = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 }

@@ -163,7 +163,7 @@ internal static class YptTool
             var top = Open(a[2]).top;
             // Walks every nested archive and returns the last matching entry's bytes. If no entry
             // has that name, the result is null, and the null is passed on to CreateFile.
-            byte[] Get(string name) { byte[]? res = null; void W(RpfFile f) { if (!ScanGuard.Usable(f)) return; foreach (var e in f.AllEntries) { var nm = ScanGuard.Name(e); if (e is RpfFileEntry fe && nm == name) res = f.ExtractFile(fe); } if (f.Children != null) foreach (var c in f.Children) W(c); } W(top); return res!; }
+            byte[] Get(string name) { byte[]? res = null; void Walk(RpfFile f) { if (!ScanGuard.Usable(f)) return; foreach (var e in f.AllEntries) { var nm = ScanGuard.Name(e); if (e is RpfFileEntry fe && nm == name) res = f.ExtractFile(fe); } if (f.Children != null) foreach (var c in f.Children) Walk(c); } Walk(top); return res!; }
             var assembly = a.Length > 4 ? File.ReadAllBytes(a[4]) : Get("assembly.xml");
             var content = Get("content.xml");
             var setup2 = Get("setup2.xml");
@@ -223,7 +223,7 @@ internal static class YptTool
             var gen9 = File.Exists(System.IO.Path.Combine(root, "gta5_enhanced.exe")) && !File.Exists(System.IO.Path.Combine(root, "GTA5.exe"));
             Keys(root, gen9);
             Console.WriteLine("keys from " + (gen9 ? "gta5_enhanced.exe" : "GTA5.exe"));
-            var debug = a.Length > 3 && a[3].ToLowerInvariant().StartsWith("dlcpacks");
+            var pickInDlc = a.Length > 3 && a[3].ToLowerInvariant().StartsWith("dlcpacks");
             var found = new List<(string? Rpf, RpfFile? File, RpfFileEntry? Entry)>();
             foreach (var (p, rel) in Rpfs(root))
             {
@@ -231,11 +231,11 @@ internal static class YptTool
                 // DLC archives are skipped unless the fourth argument names a path inside that
                 // pack. For example, "dlcpacks\\foo\\dlc.rpf\\x.ypt" opens only the archive whose
                 // relative path is "dlcpacks\\foo\\dlc.rpf".
-                if (rel.StartsWith("dlcpacks") && !(debug && a[3].ToLowerInvariant().StartsWith(rel.ToLowerInvariant() + "\\"))) continue;
+                if (rel.StartsWith("dlcpacks") && !(pickInDlc && a[3].ToLowerInvariant().StartsWith(rel.ToLowerInvariant() + "\\"))) continue;
                 var f = new RpfFile(p, rel);
                 try { f.ScanStructure(s => { }, s => Console.WriteLine("ERR " + s)); }
                 catch (Exception ex) { Console.WriteLine("ERR " + rel + " " + ex.Message); continue; }
-                void W(RpfFile x)
+                void Walk(RpfFile x)
                 {
                     if (!ScanGuard.Usable(x)) return;
                     foreach (var e in x.AllEntries)
@@ -253,9 +253,9 @@ internal static class YptTool
                             if (a.Length > 3 && a[3] == "list") Console.WriteLine($"FOUND {pth} {ef.FileSize}");
                         }
                     }
-                    if (x.Children != null) foreach (var c in x.Children) W(c);
+                    if (x.Children != null) foreach (var c in x.Children) Walk(c);
                 }
-                W(f);
+                Walk(f);
             }
             if (a.Length > 3 && a[3] == "list") return 0;
             Directory.CreateDirectory(a[2]);
@@ -336,7 +336,7 @@ internal static class YptTool
             {
                 var f = new RpfFile(p, rel);
                 try { f.ScanStructure(s => { }, s => { }); } catch { continue; }
-                void W(RpfFile x)
+                void Walk(RpfFile x)
                 {
                     if (!ScanGuard.Usable(x)) return;
                     foreach (var e in x.AllEntries)
@@ -359,9 +359,9 @@ internal static class YptTool
                         }
                         catch (Exception ex) { Console.WriteLine("ERR " + pth + " " + ex.Message); }
                     }
-                    if (x.Children != null) foreach (var c in x.Children) W(c);
+                    if (x.Children != null) foreach (var c in x.Children) Walk(c);
                 }
-                W(f);
+                Walk(f);
             }
             Console.WriteLine("FINDFX DONE");
         }

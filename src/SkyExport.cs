@@ -264,7 +264,7 @@ internal static class SkyExport
         }
 
         Directory.CreateDirectory(outDir);
-        var files_ = new JsonObject();
+        var outFiles = new JsonObject();
         var missing = new List<string>();
         var overrides = new JsonObject();
         int dn = 0;
@@ -313,7 +313,7 @@ internal static class SkyExport
             // flag only when the same kind also exists outside the update archives -
             // two copies inside update\update*.rpf is patch priority working, not a warning
             overrides[outName] = fromUpdate && l.Any(x => !x.archive.StartsWith("update\\", StringComparison.OrdinalIgnoreCase));
-            files_[outName] = new JsonObject {
+            outFiles[outName] = new JsonObject {
                 ["file"] = outName, ["from"] = h.inner, ["archive"] = arch, ["fromUpdate"] = fromUpdate,
                 ["bytes"] = bytes.Length, ["sha256"] = Sha(bytes), ["converted"] = conv, ["type"] = Type(h.entry),
                 ["alsoIn"] = new JsonArray(alsoIn.Select(x => (JsonNode)x).ToArray()) };
@@ -333,7 +333,7 @@ internal static class SkyExport
             // Only entries whose full path stays inside files\ are written; a path that resolves
             // outside it, for example through "..", is skipped.
             string rootPrefix = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            void X(RpfFile d)
+            void ExtractTree(RpfFile d)
             {
                 if (!ScanGuard.Usable(d)) return;
                 foreach (var e in d.AllEntries)
@@ -350,15 +350,15 @@ internal static class SkyExport
                     byte[] b = e is RpfResourceFileEntry re ? RawResource(re) : (fe.File.ExtractFile(fe) ?? Array.Empty<byte>());
                     File.WriteAllBytes(fpath, b);
                 }
-                if (d.Children != null) foreach (var c in d.Children) X(c);
+                if (d.Children != null) foreach (var c in d.Children) ExtractTree(c);
             }
-            X(rpf);
+            ExtractTree(rpf);
         }
 
         // Example: "w_extrasunny.xml" has length 16, Substring(2, 10) gives "extrasunny",
         // upper-cased to EXTRASUNNY. Known weathers keep the table order, unknown ones follow
         // alphabetically.
-        var weathers = files_.Select(kv => kv.Key).Where(k => k.StartsWith("w_") && k.EndsWith(".xml"))
+        var weathers = outFiles.Select(kv => kv.Key).Where(k => k.StartsWith("w_") && k.EndsWith(".xml"))
             .Select(k => k.Substring(2, k.Length - 6).ToUpperInvariant())
             .OrderBy(w => { int i = Array.IndexOf(Weathers, w); return i < 0 ? int.MaxValue : i; })
             .ThenBy(w => w, StringComparer.Ordinal).ToList();
@@ -371,7 +371,7 @@ internal static class SkyExport
             ["codewalker"] = typeof(YptFile).Assembly.GetName().Version?.ToString(),
             ["archives"] = archives,
             ["priority"] = "first archive wins: update\\update*.rpf (highest name first), then common.rpf, x64a.rpf",
-            ["files"] = files_,
+            ["files"] = outFiles,
             ["missing"] = new JsonArray(missing.Select(x => (JsonNode)x).ToArray()),
             ["updateOverridesBase"] = overrides,
             ["weathers"] = new JsonArray(weathers.Select(x => (JsonNode)x).ToArray()),
@@ -383,7 +383,7 @@ internal static class SkyExport
         string mp = Path.Combine(outDir, "export-sky.json"), mt = mp + ".tmp-" + Environment.ProcessId;
         File.WriteAllText(mt, mm.ToJsonString(Indent)); File.Move(mt, mp, true);   // tmp-suffixed for the same reason as above
 
-        foreach (var kv in files_)
+        foreach (var kv in outFiles)
         {
             var m = (JsonObject)kv.Value;
             Console.Out.WriteLine($"FILE {kv.Key} <- {(string)m["from"]} ({m["bytes"]} bytes{(((string)m["converted"]) != null ? ", " + (string)m["converted"] : "")}{(((JsonArray)m["alsoIn"]).Count > 0 ? "; overrides " + string.Join(", ", ((JsonArray)m["alsoIn"]).Select(x => (string)x)) : "")})");
@@ -391,15 +391,15 @@ internal static class SkyExport
         foreach (string m in missing) Console.Out.WriteLine("MISSING " + m);
 
         var res = new JsonObject {
-            ["ok"] = true, ["code"] = null, ["files"] = files_.Count, ["weathers"] = weathers.Count,
-            ["hasYtd"] = files_.ContainsKey("skydome.ytd"), ["missing"] = missing.Count, ["ms"] = sw.ElapsedMilliseconds };
+            ["ok"] = true, ["code"] = null, ["files"] = outFiles.Count, ["weathers"] = weathers.Count,
+            ["hasYtd"] = outFiles.ContainsKey("skydome.ytd"), ["missing"] = missing.Count, ["ms"] = sw.ElapsedMilliseconds };
         // Only an install scan can fail as incomplete; a pack may legitimately hold just a few sky
         // files.
-        if (fromPack == null && (weathers.Count == 0 || !files_.ContainsKey("time.xml")))
+        if (fromPack == null && (weathers.Count == 0 || !outFiles.ContainsKey("time.xml")))
             return Fail(INCOMPLETE, "sky_files_incomplete", "not found in the install: " + string.Join(", ", missing));
 
         Progress(100, "done");
-        Console.Out.WriteLine($"SKY OK {files_.Count} files, {weathers.Count} weathers, skydome={(files_.ContainsKey("skydome.ytd") ? "yes" : "no")}, {sw.ElapsedMilliseconds} ms -> {outDir}");
+        Console.Out.WriteLine($"SKY OK {outFiles.Count} files, {weathers.Count} weathers, skydome={(outFiles.ContainsKey("skydome.ytd") ? "yes" : "no")}, {sw.ElapsedMilliseconds} ms -> {outDir}");
         Result(OK, res);
         return OK;
     }
@@ -705,8 +705,8 @@ internal static class SkyExport
             if (d == null || d.Data?.FullData == null) throw new SkyError(BAD_DDS, "bad_dds", Path.GetFileName(file) + ": not a readable DDS");
             ValidateDds(d, Path.GetFileName(file));
             // same trim rule as for --replace
-            int kV = (int)StoredLen(d);
-            if (d.Data.FullData.Length > kV) d.Data.FullData = d.Data.FullData.AsSpan(0, kV).ToArray();
+            int keep = (int)StoredLen(d);
+            if (d.Data.FullData.Length > keep) d.Data.FullData = d.Data.FullData.AsSpan(0, keep).ToArray();
             // a texture of that name already exists: its slot gets the new data instead of a second entry
             var existing = all.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
             // Adding a name the dictionary already has overwrites that slot in place, so the
@@ -912,8 +912,8 @@ internal static class SkyExport
                 byte[] got = B[n].Data?.FullData ?? new byte[0];
                 // Same prefix rule as for replacements: a texture added by this run counts as
                 // correct when its saved bytes equal the stored part of what was given.
-                int n2 = (int)Math.Min(wrote.Length, StoredLen(B[n]));
-                if (got.Length != n2 || !got.AsSpan().SequenceEqual(wrote.AsSpan(0, n2)))
+                int stored = (int)Math.Min(wrote.Length, StoredLen(B[n]));
+                if (got.Length != stored || !got.AsSpan().SequenceEqual(wrote.AsSpan(0, stored)))
                     d.Add(n + ": added pixel data not as given");
             }
             else d.Add("extra texture " + n);

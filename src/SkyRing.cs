@@ -255,11 +255,11 @@ internal static class SkyRing
         Vector3 centre = new Vector3(c[0], c[1], c[2]);
 
         // Vertices are asset-local, so the scale is what radius means: the plate's half-width to the radius.
-        var plateDwd = LoadYdr(rainBytes).Drawable;
+        var plate = LoadYdr(rainBytes).Drawable;
         // Half-width is the larger absolute X extent of the stock box, floored at 0.000001 so a
         // zero-width plate cannot divide by zero. With radius 3000 and a half-width of 50, k is
         // 60.
-        float half = Math.Max(Math.Max(Math.Abs(plateDwd.BoundingBoxMin.X), Math.Abs(plateDwd.BoundingBoxMax.X)), 0.000001f);
+        float half = Math.Max(Math.Max(Math.Abs(plate.BoundingBoxMin.X), Math.Abs(plate.BoundingBoxMax.X)), 0.000001f);
         float k = radius / half;
 
         // The ring keeps the stock height, so kz and cz are 0; every vertex Z becomes 0 and the
@@ -269,12 +269,12 @@ internal static class SkyRing
 
         // Bounds are read back from the saved bytes rather than from the in-memory drawable, so
         // the ytyp and ymap describe exactly what was written.
-        var dwd = LoadYdr(ydrOut).Drawable;
-        Vector3 bmin = dwd.BoundingBoxMin, bmax = dwd.BoundingBoxMax;
+        var saved = LoadYdr(ydrOut).Drawable;
+        Vector3 bmin = saved.BoundingBoxMin, bmax = saved.BoundingBoxMax;
 
         string ytyp = "<CMapTypes><extensions /><archetypes><Item type=\"CBaseArchetypeDef\"><lodDist value=\"" + F(lod) + "\" /><flags value=\"0\" /><specialAttribute value=\"0\" />"
-            + V3("bbMin", bmin) + V3("bbMax", bmax) + V3("bsCentre", dwd.BoundingCenter)
-            + "<bsRadius value=\"" + F(dwd.BoundingSphereRadius) + "\" /><hdTextureDist value=\"" + F(lod) + "\" /><name>" + name + "</name>"
+            + V3("bbMin", bmin) + V3("bbMax", bmax) + V3("bsCentre", saved.BoundingCenter)
+            + "<bsRadius value=\"" + F(saved.BoundingSphereRadius) + "\" /><hdTextureDist value=\"" + F(lod) + "\" /><name>" + name + "</name>"
             + "<textureDictionary /><clipDictionary /><drawableDictionary /><physicsDictionary /><assetType>ASSET_TYPE_DRAWABLE</assetType><assetName>" + name + "</assetName><extensions /></Item></archetypes><name>" + name + "</name><dependencies /><compositeEntityTypes /></CMapTypes>";
         // Streaming extents are the entity box grown by lod on every axis, so the map loads once
         // the camera is within lod of the ring's edge.
@@ -291,14 +291,14 @@ internal static class SkyRing
 
         // The written ymap is loaded again, and its entity count is reported as a sign that the
         // file parses.
-        var yx = new YmapFile(); yx.Load(File.ReadAllBytes(Path.Combine(outDir, name + ".ymap")));
+        var readBack = new YmapFile(); readBack.Load(File.ReadAllBytes(Path.Combine(outDir, name + ".ymap")));
         var report = new Dictionary<string, object>();
         report["name"] = name; report["radius"] = radius; report["lod"] = lod; report["centre"] = c;
         report["bbMin"] = new float[] { bmin.X, bmin.Y, bmin.Z }; report["bbMax"] = new float[] { bmax.X, bmax.Y, bmax.Z };
-        report["entities"] = yx.AllEntities?.Length ?? 0;
+        report["entities"] = readBack.AllEntities?.Length ?? 0;
         // Reads shader slot 0 with no null check, so a drawable without shaders throws here and
         // the whole job fails.
-        report["material"] = MaterialMap(dwd.ShaderGroup.Shaders.data_items[0]);
+        report["material"] = MaterialMap(saved.ShaderGroup.Shaders.data_items[0]);
         return report;
     }
 
@@ -389,7 +389,7 @@ internal static class SkyRing
         string rpf = FindRpf(gta, "x64b.rpf");
         if (rpf == null) { Console.Error.WriteLine("yptool: error: sky_ring_failed: " + string.Format(Missing, RainName)); return 43; }
         var found = ExtractAll(rpf);
-        var out2 = new SortedDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        var inventory = new SortedDictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var kv in found)
             // The carrier is cloudhats; its "rain" plates must count too, since the
             // hijack target is cloudhat_rain_a.
@@ -398,11 +398,11 @@ internal static class SkyRing
             {
                 // One unreadable hat is reported in place of its map and does not stop the
                 // inventory.
-                try { out2[kv.Key] = InspectMap(kv.Value, 0f, 0f, 0f); } catch (Exception e) { out2[kv.Key] = "unreadable: " + e.Message.Split('\n')[0]; }
+                try { inventory[kv.Key] = InspectMap(kv.Value, 0f, 0f, 0f); } catch (Exception e) { inventory[kv.Key] = "unreadable: " + e.Message.Split('\n')[0]; }
             }
-        string json = JsonSerializer.Serialize(out2, Pretty);
+        string json = JsonSerializer.Serialize(inventory, Pretty);
         if (string.IsNullOrEmpty(outPath)) Console.Out.WriteLine(json);
-        else { File.WriteAllText(outPath, json); Console.Out.WriteLine("SKY-RING STOCK " + out2.Count); }
+        else { File.WriteAllText(outPath, json); Console.Out.WriteLine("SKY-RING STOCK " + inventory.Count); }
         return 0;
     }
 
