@@ -192,7 +192,7 @@ internal static class BloodFx {
     var o=new JsonArray();
     foreach(var (tag,n) in jEff){int i=0;
       foreach(var em in (n?["EventEmitters"] as JsonArray)??new JsonArray()){
-        var evsA=(em?["EvolutionList"]?["Evolutions"] as JsonArray)?.Select(x=>(string?)x).ToList();var evs=evsA??new List<string?>();
+        var evs=(em?["EvolutionList"]?["Evolutions"] as JsonArray)?.Select(x=>(string?)x).ToList()??new List<string?>();
         var evo=em?["EvolutionList"]?["EvolvedKeyframeProps"];
         var ptxuEvo=new JsonArray();
         // Any key containing "Evol" that holds a non-empty value is recorded by its path, and the

@@ -307,14 +307,13 @@ internal static class SkyExport
             // half-written file; the process id keeps parallel runs from sharing a temp name.
             File.WriteAllBytes(tmp, bytes); File.Move(tmp, fp, true);
 
-            string arch = h.archive;
             var alsoIn = l.Skip(1).Select(x => x.inner).ToList();
-            bool fromUpdate = arch.StartsWith("update\\", StringComparison.OrdinalIgnoreCase);
+            bool fromUpdate = h.archive.StartsWith("update\\", StringComparison.OrdinalIgnoreCase);
             // flag only when the same kind also exists outside the update archives -
             // two copies inside update\update*.rpf is patch priority working, not a warning
             overrides[outName] = fromUpdate && l.Any(x => !x.archive.StartsWith("update\\", StringComparison.OrdinalIgnoreCase));
             outFiles[outName] = new JsonObject {
-                ["file"] = outName, ["from"] = h.inner, ["archive"] = arch, ["fromUpdate"] = fromUpdate,
+                ["file"] = outName, ["from"] = h.inner, ["archive"] = h.archive, ["fromUpdate"] = fromUpdate,
                 ["bytes"] = bytes.Length, ["sha256"] = Sha(bytes), ["converted"] = conv, ["type"] = Type(h.entry),
                 ["alsoIn"] = new JsonArray(alsoIn.Select(x => (JsonNode)x).ToArray()) };
 
@@ -377,11 +376,10 @@ internal static class SkyExport
             ["weathers"] = new JsonArray(weathers.Select(x => (JsonNode)x).ToArray()),
             ["skydome"] = tex };
         manifest["finishedAt"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
-        JsonObject mm = manifest;
-        if (wantTree) mm["tree"] = tree;
+        if (wantTree) manifest["tree"] = tree;
 
         string mp = Path.Combine(outDir, "export-sky.json"), mt = mp + ".tmp-" + Environment.ProcessId;
-        File.WriteAllText(mt, mm.ToJsonString(Indent)); File.Move(mt, mp, true);   // tmp-suffixed for the same reason as above
+        File.WriteAllText(mt, manifest.ToJsonString(Indent)); File.Move(mt, mp, true);   // tmp-suffixed for the same reason as above
 
         foreach (var kv in outFiles)
         {

@@ -143,7 +143,7 @@ internal static class SkyRing
                 report["clouds.xml"] = xml != null;
             }
 
-            // The far ring (Z1): out past the whole sphere so no entity-set hides it.
+            // The far ring: out past the whole sphere so no entity-set hides it.
             if (root.TryGetProperty("farRing", out var frEl) && frEl.ValueKind == JsonValueKind.Object)
                 report["farRing"] = FarRing(rain, frEl, root, ddsDir, outDir, defAp, defN2);
 
@@ -231,7 +231,7 @@ internal static class SkyRing
         catch (Exception) { return null; }
     }
 
-    // ----- the far ring (Z1): a bounded structure out past the whole sphere -----------------
+    // ----- the far ring: a bounded structure out past the whole sphere -----------------
 
     private static string F(float v) { return v.ToString("R", CultureInfo.InvariantCulture); }
     private static string V3(string tag, Vector3 v)
