@@ -73,7 +73,7 @@ internal static class SkyExport
     static void Result(int rc, JsonObject o)
     {
         // A null object prints "-", so the RESULT line always has a sky= field.
-        string m = o == null ? "-" : o.ToJsonString(One);
+        string m = o == null ? "-" : o.ToJsonString(Compact);
         Console.Out.WriteLine($"RESULT rc={rc} sky={m}");
         Console.Out.Flush();
     }
@@ -91,7 +91,7 @@ internal static class SkyExport
 
     static readonly JsonSerializerOptions Indent = new JsonSerializerOptions
     { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    static readonly JsonSerializerOptions One = new JsonSerializerOptions
+    static readonly JsonSerializerOptions Compact = new JsonSerializerOptions
     { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>
